@@ -63,7 +63,7 @@ namespace TelteRo.Fusion.Node.GenericBackend
   
 			// Any non-empty WebserviceUrl switches the node to the HTTP form post, even when a
 			// GatewayUrl is also set.
-			if (m_translationWebServiceUrl != "")
+			if (m_translationWebServiceUrl != null && !m_translationWebServiceUrl.Equals(""))
 			{
 				m_useGateway = false;
 			} 
