@@ -20,13 +20,12 @@ namespace TelteRo.WSE.PublicTools.Domain
 			System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
 		}
 
-		public static HttpListener Start(string prefix)
+		public static void Start(string prefix)
 		{
 			var listener = new HttpListener();
 			listener.Prefixes.Add(prefix);
 			listener.Start();
 			new System.Threading.Thread(() => Serve(listener)) { IsBackground = true }.Start();
-			return listener;
 		}
 
 		private static void Serve(HttpListener listener)

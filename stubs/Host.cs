@@ -49,7 +49,7 @@ namespace TelteRo.Fusion.Node.Base
 {
 	public abstract class cBEServiceBase
 	{
-		private IDictionary<string, string> m_customProperties = new Dictionary<string, string>();
+		private IDictionary<string, string> m_customProperties;
 		private string m_name;
 
 		protected void setNames(string name, string description, string referenceUrl)
