@@ -78,9 +78,9 @@ namespace TelteRo.Fusion.Node.GenericBackend
 				}
 			}
 
-			// Username, Password and TargetDomain are required whenever GatewayUrl is present,
+			// Username, Password and TargetDomain are required whenever GatewayUrl is set,
 			// even if the form post will be used.
-			if (m_gatewayUrl != null)
+			if (m_gatewayUrl != null && !m_gatewayUrl.Equals(""))
 			{
 				if (m_username==null || m_username.Equals("") 
 					|| m_password==null || m_password.Equals("")
@@ -155,7 +155,7 @@ namespace TelteRo.Fusion.Node.GenericBackend
 				XmlDocument doc = new XmlDocument();
 				doc.Load(m_reqXMLTemplate);
   
-				XmlTextReader reader=new XmlTextReader(m_reqXMLTemplate);
+				using XmlTextReader reader=new XmlTextReader(m_reqXMLTemplate);
 				reader.WhitespaceHandling = WhitespaceHandling.None;
   
 				string localName = "";  
@@ -241,7 +241,7 @@ namespace TelteRo.Fusion.Node.GenericBackend
 		/// The backend reply is parsed twice. Its InnerText is itself XML, carried as text inside
 		/// the outer document, and that inner XML is what gets read. The inner XML and the response
 		/// template are then read node by node in lockstep. They must have the same element and
-		/// text structure, or an exception is raised and caught below.
+		/// text structure, or an exception is raised, logged below and passed on to HandleRequest.
 		/// </summary>
 		private void LoadAndProcessResponseXMLTemplate(string BackendResponseString)
 		{ 
@@ -263,7 +263,7 @@ namespace TelteRo.Fusion.Node.GenericBackend
 				readerBackend.WhitespaceHandling = WhitespaceHandling.None;
   
 				//lets laod the in memory templateXML that SHOULD BE PRESENT ON THE FILE SYSTEM
-				XmlTextReader readerTemplate = new XmlTextReader(m_respXMLTemplate);
+				using XmlTextReader readerTemplate = new XmlTextReader(m_respXMLTemplate);
 				readerTemplate.WhitespaceHandling = WhitespaceHandling.None;    
   				
 				string typeAndArgNum = string.Empty ;
@@ -316,6 +316,7 @@ namespace TelteRo.Fusion.Node.GenericBackend
 			{
 				TraceWrapper.TraceError(e.ToString());
 				this.OutputLogMessage(eLogLevel.LOG_FAIL, "Generic Backend node Failed", e.ToString());
+				throw;
 			}
 		} 
    
@@ -435,7 +436,7 @@ namespace TelteRo.Fusion.Node.GenericBackend
 		/// Takes a "type:argnum" string, such as "i:2", and stores the backend value under that
 		/// number: i becomes Int32, b becomes Boolean, s becomes a trimmed string. Any other type
 		/// letter, or a string with no colon, is ignored. A repeated argnum makes Hashtable.Add
-		/// throw, which ends response processing.
+		/// throw, which fails the request.
 		/// </summary>
 		private void ConvertAndAddtoHashTable(string typeAndArgNum, string readerValue)
 		{
@@ -446,8 +447,7 @@ namespace TelteRo.Fusion.Node.GenericBackend
 	            string argnum = typeAndArgNum.Substring(semColonIndex+1);
 				if (type.Equals("i"))
 				{
-					// A non-numeric value throws a FormatException here, which aborts the rest of
-					// the response walk.
+					// A non-numeric value throws a FormatException here, which fails the request.
 					m_hashResponseArgs.Add(Convert.ToInt32(argnum.Trim()), Convert.ToInt32(readerValue.Trim()));
 				}
 				else if(type.Equals("b"))

@@ -73,6 +73,14 @@ public class NodeTests
 		Assert.True(new GenericBackendService().InitNode(GatewayConfiguration()));
 	}
 
+	[Fact]
+	public void InitTakesAnEmptyGatewayUrlAsNone()
+	{
+		var properties = WebserviceConfiguration();
+		properties["GatewayUrl"] = "";
+		Assert.True(new GenericBackendService().InitNode(properties));
+	}
+
 	[Theory]
 	[InlineData("GatewayUrl")] // and no WebserviceUrl either
 	[InlineData("Username")]
@@ -111,12 +119,12 @@ public class NodeTests
 		Assert.Equal(new[] { read }, response.Content.Arguments);
 	}
 
-	[Fact]
-	public void AReplyThatLeavesTheTemplatesStructureGivesOnlyWhatWasReadBefore()
+	[Theory]
+	[InlineData("<r><a>{s:0}</a><b><c>{s:1}</c></b></r>", "second")] // leaves the template's structure
+	[InlineData("<r><a>{s:0}</a><b>{i:1}</b></r>", "not a number")]
+	public void AReplyThatDoesNotFitTheResponseTemplateGivesNoResponse(string responseTemplate, string second)
 	{
-		var response = Send(WebserviceConfiguration(), "<r><a>{s:0}</a><b>{s:1}</b></r>",
-			"<r><a>{s:0}</a><b><c>{s:1}</c></b></r>", "first", "second");
-		Assert.Equal(new object[] { "first" }, response.Content.Arguments);
+		Assert.Null(Send(WebserviceConfiguration(), "<r><a>{s:0}</a><b>{s:1}</b></r>", responseTemplate, "first", second));
 	}
 
 	[Fact]
