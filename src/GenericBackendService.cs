@@ -440,11 +440,11 @@ namespace TelteRo.Fusion.Node.GenericBackend
 		/// </summary>
 		private void ConvertAndAddtoHashTable(string typeAndArgNum, string readerValue)
 		{
-			int semColonIndex = typeAndArgNum.IndexOf(":");
-			if(semColonIndex!= -1)
+			int colonIndex = typeAndArgNum.IndexOf(":");
+			if(colonIndex!= -1)
 			{
-				string type = typeAndArgNum.Substring(0,semColonIndex);
-	            string argnum = typeAndArgNum.Substring(semColonIndex+1);
+				string type = typeAndArgNum.Substring(0,colonIndex);
+	            string argnum = typeAndArgNum.Substring(colonIndex+1);
 				if (type.Equals("i"))
 				{
 					// A non-numeric value throws a FormatException here, which fails the request.
@@ -495,11 +495,11 @@ namespace TelteRo.Fusion.Node.GenericBackend
 		/// </summary>
 		private string ValidateAndReturnArgument(string typeAndArgNum, IList args)
 		{
-			int semColonIndex = typeAndArgNum.IndexOf(":");
-			if(semColonIndex!= -1)
+			int colonIndex = typeAndArgNum.IndexOf(":");
+			if(colonIndex!= -1)
 			{
-				string type = typeAndArgNum.Substring(0,semColonIndex);
-				string argnum = typeAndArgNum.Substring(semColonIndex+1);
+				string type = typeAndArgNum.Substring(0,colonIndex);
+				string argnum = typeAndArgNum.Substring(colonIndex+1);
 				Object argObj = args[Convert.ToInt32(argnum)];
 				if (type.Equals("i"))
 				{
