@@ -23,7 +23,7 @@ foreach (string argument in args.Skip(1))
 	{
 		'i' => int.Parse(value),
 		'b' => bool.Parse(value),
-		_ => (object)value,
+		_ => value,
 	});
 }
 
